@@ -1,0 +1,105 @@
+namespace LinkTo.Model
+{
+    /// <summary>
+    /// The text description of the communications interface eg serial port or USB
+    /// </summary>
+    public enum InterfaceType
+    {
+        /// <summary>
+        /// Unknown interface type
+        /// </summary>
+        Unknown = 0,
+        /// <summary>
+        /// Serial interface
+        /// </summary>
+        Serial = 1,
+        /// <summary>
+        /// USB interface
+        /// </summary>
+        Usb = 2,
+        /// <summary>
+        /// Bluetooth interface
+        /// </summary>
+        Bluetooth = 3,
+        /// <summary>
+        /// Virtual interface
+        /// </summary>
+        Virtual = 4        
+    }
+
+    /// <summary>
+    /// Device hardware type so we know how to communicate with the device
+    /// </summary>
+    public enum DeviceClass
+    {
+        /// <summary>
+        /// Default
+        /// </summary>
+        Unknown = 0,
+        /// <summary>
+        /// RFIDInc reader (http://www.rfidinc.com/)
+        /// </summary>
+        RfidIncReader = 1,
+        /// <summary>
+        /// Impinj reader (http://www.impinj.com/)
+        /// </summary>
+        ImpinjReader = 2        
+    }
+
+    /// <summary>
+    /// The state of a device or of the service managing the devices.
+    /// </summary>
+    public enum DeviceStatus
+    {
+        /// <summary>
+        /// The numeric values are explicit, so adding a new status means appending a new number
+        /// rather than renumbering existing members.
+        /// </summary>
+        PreInitialize = 0,
+        Initializing = 1,
+        /// <summary>
+        /// Ready and Busy are the only statuses here that describe a device which is both connected
+        /// and usable.
+        /// </summary>
+        Ready = 2,
+        Busy = 3,
+        Disconnected = 4,
+        NotResponding = 5,
+        Unknown = 6,
+        /// <summary>
+        /// InitializeFailed, IncompatibleDevice and ReconfigurationFailed are failure outcomes that
+        /// are kept separate from Disconnected and NotResponding.
+        /// </summary>
+        InitializeFailed = 7,
+        IncompatibleDevice = 8,
+        /// <summary>
+        /// Reconfiguring sits between Ready and either Ready again or ReconfigurationFailed when
+        /// the settings change.
+        /// </summary>
+        Reconfiguring = 9,
+        ReconfigurationFailed = 10
+    }
+
+    /// <summary>
+    /// The mode in which a reader transfers scanned tags to target application.
+    /// </summary>
+    public enum TransferMode
+    {
+        /// <summary>
+        /// Default, do nothing
+        /// </summary>
+        None = 0,
+        /// <summary>
+        /// Target tag read by reader copied onto clipboard.
+        /// </summary>
+        Clipboard = 1,
+        /// <summary>
+        /// Characters of target tag read by reader sent to foreground application.
+        /// </summary>
+        SendKeys = 2,
+        /// <summary>
+        /// Target tag transferred to named pipe.
+        /// </summary>
+        NamedPipe = 3
+    }
+}
