@@ -1,4 +1,3 @@
-using LinkTo.Utilities;
 using System;
 using System.Threading.Tasks;
 

@@ -1,5 +1,4 @@
 using LinkTo.Configuration;
-using LinkTo.Utilities;
 using System;
 using System.Management;
 using System.Threading.Tasks;

@@ -1,5 +1,51 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
 namespace LinkTo.Model
 {
+    /// <summary>
+    /// A device on a communications interface; DeviceId is the name it is opened by (the serial port).
+    /// </summary>
+    public class Device : INotifyPropertyChanged
+    {
+        private string _hardwareDeviceId = string.Empty;
+        private string _manufacturer = string.Empty;
+        private string _softwareVersion = string.Empty;
+        private DeviceStatus _status;
+        private DeviceClass _supportedDevice;
+
+        public Device(string deviceId)
+        {
+            DeviceId = deviceId;
+        }
+
+        public string DeviceId { get; }
+
+        public string HardwareDeviceId { get => _hardwareDeviceId; set => Set(ref _hardwareDeviceId, value); }
+
+        public string Manufacturer { get => _manufacturer; set => Set(ref _manufacturer, value); }
+
+        public string SoftwareVersion { get => _softwareVersion; set => Set(ref _softwareVersion, value); }
+
+        public DeviceStatus Status { get => _status; set => Set(ref _status, value); }
+
+        public DeviceClass SupportedDevice { get => _supportedDevice; set => Set(ref _supportedDevice, value); }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        private bool Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+            {
+                return false;
+            }
+
+            field = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            return true;
+        }
+    }
+
     /// <summary>
     /// The text description of the communications interface eg serial port or USB
     /// </summary>

@@ -13,7 +13,7 @@ namespace LinkTo.Services
         /// The pipe name is read once, on first connect; a name changed later applies only after
         /// Disconnect.
         /// </summary>
-        public void Connect(int timeout)
+        public void Connect(int timeout = 1000)
         {
             if (_pipe == null)
             {

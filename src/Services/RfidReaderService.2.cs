@@ -1,12 +1,10 @@
 using LinkTo.Configuration;
 using LinkTo.Model;
-using LinkTo.Utilities;
 using System;
 using System.IO.Ports;
 using System.Threading.Tasks;
 using System.Windows;
 using LinkTo.DeviceDiscovery;
-using Hardcodet.Wpf.TaskbarNotification.Interop;
 using Microsoft.Win32.SafeHandles;
 
 namespace LinkTo.Services
@@ -52,6 +50,11 @@ namespace LinkTo.Services
         /// </summary>
         Task<DeviceInfoMessage> GetDeviceInfoAsync(string portName);
     }
+
+    /// <summary>
+    /// A parsed reader message: a tag read, the device information or an acknowledgement.
+    /// </summary>
+    public interface IReaderMessage;
 
     public interface IRfidResponseParser
     {
