@@ -68,6 +68,14 @@ public class ReaderDetectionTests
     }
 
     [Fact]
+    public void APortThatCannotBeOpenedIsNoReader()
+    {
+        _manager.NotifyDeviceAdded(new SerialDeviceConnection("/dev/ttyNoSuchReader"));
+
+        Assert.Equal(DeviceStatus.IncompatibleDevice, Assert.Single(_added).Status);
+    }
+
+    [Fact]
     public void SilentPortIsNoReaderAndLastRemovalReportsNoDevices()
     {
         using PseudoTerminalReader silent = PseudoTerminalReader.Silent();
