@@ -32,8 +32,8 @@ internal class RfidReaderService : IRfidReaderService
     }
 
     /// <summary>
-    /// A device arriving cancels any pending no-device wait; the token is cleared until Connect
-    /// finds no ready reader or the last device leaves.
+    /// A device arriving cancels any pending no-device wait; the token is cleared so Connect raises
+    /// no event.
     /// </summary>
     public void DeviceAdded(Device? e)
     {
@@ -66,9 +66,11 @@ internal class RfidReaderService : IRfidReaderService
             .FirstOrDefault();
         if (firstDevice == null)
         {
-            // Devices that are not ready readers count as none: the next arrival cancels the token.
-            var cancellationToken = _noDevicesCancellationToken ??= new();
-            NoDevicesConnected?.Invoke(this, new NoDevicesConnectedEventArgs{CancellationToken = cancellationToken.Token});
+            var cancellationToken = _noDevicesCancellationToken;
+            if (cancellationToken != null)
+            {
+                NoDevicesConnected?.Invoke(this, new NoDevicesConnectedEventArgs{CancellationToken = cancellationToken.Token});
+            }
             return false;
         }
 

@@ -83,14 +83,14 @@ public class ReaderDetectionTests
         SerialDeviceConnection silentConnection = new(silent.PortName);
         SerialDeviceConnection readerConnection = new(reader.PortName);
 
-        _manager.NotifyDeviceAdded(silentConnection);
-        Assert.Equal(DeviceStatus.IncompatibleDevice, Assert.Single(_added).Status);
         Assert.False(_readerService.Connect(true));
         CancellationToken noReader = Assert.Single(_noDevices).CancellationToken;
+        _manager.NotifyDeviceAdded(silentConnection);
+        Assert.True(noReader.IsCancellationRequested);
+        Assert.Equal(DeviceStatus.IncompatibleDevice, Assert.Single(_added).Status);
+        Assert.False(_readerService.Connect(true));
 
         _manager.NotifyDeviceAdded(readerConnection);
-        Assert.True(noReader.IsCancellationRequested);
-
         _manager.NotifyDeviceRemoved(silentConnection);
         Assert.Single(_noDevices);
 
