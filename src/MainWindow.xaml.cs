@@ -240,7 +240,17 @@ namespace LinkTo
                     .ObserveOn(SynchronizationContext.Current)
                     .OfType<TagReadMessage>()
                     .Select(response => response.TagId)
-                    .Select(async (string tagId) => await OnTagReadAsync(tagId).ConfigureAwait(true))
+                    .Select(async (string tagId) =>
+                    {
+                        try
+                        {
+                            await OnTagReadAsync(tagId).ConfigureAwait(true);
+                        }
+                        catch (Exception ex)
+                        {
+                            Serilog.Log.Error(ex, "Error handling scanned tag");
+                        }
+                    })
                     .Subscribe();
                 IsSubscribed = true;
             }
@@ -345,6 +355,8 @@ namespace LinkTo
         private void TurnOffDevice()
         {
             _rfidRreaderService?.Disconnect();
+            if (_rfidRreaderService != null)
+                _rfidRreaderService.NoDevicesConnected -= OnNoReadersAvailable;
             ScanTagButton.Content = "START";
             TaskbarIcon.IconSource = new BitmapImage(new Uri(@"pack://application:,,,/Resources/AppLogo.ico"));
             IsDeviceStarted = false;
@@ -453,8 +465,9 @@ namespace LinkTo
         {
             var title = ApplicationDefaultSettings.ProductName + " Is Still Running";
             var body = ApplicationDefaultSettings.ProductName + " will carry on running in the background so that you can continue to scan tags.";
-            TaskbarIcon.ShowBalloonTip(title, body, Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
+            // A balloon still showing from before is closed first, so the new one stays up.
             TaskbarIcon.HideBalloonTip();
+            TaskbarIcon.ShowBalloonTip(title, body, Hardcodet.Wpf.TaskbarNotification.BalloonIcon.Info);
         }
 
         private void MenuItemStartScan_OnClick(object sender, RoutedEventArgs e)

@@ -99,9 +99,8 @@ namespace LinkTo.Configuration
             {
                 logger.Error(e, "Configuration file not found");
                 // The example is written to the user path and then read through the same path
-                // again.
-                CreateExampleConfig(configPath);
-                Read();
+                // again, once it is there; if it could not be written, the current values stay.
+                if (CreateExampleConfig(configPath)) Read();
             }
             catch (JsonReaderException e)
             {
@@ -120,9 +119,9 @@ namespace LinkTo.Configuration
 
         /// <summary>
         /// Builds a fresh instance rather than using the live one. Power 30 is the top of the range
-        /// RfidReaderConfiguration clamps to.
+        /// RfidReaderConfiguration clamps to. Returns whether the file was written.
         /// </summary>
-        private static void CreateExampleConfig(string configPath)
+        private static bool CreateExampleConfig(string configPath)
         {
             try
             {
@@ -141,10 +140,12 @@ namespace LinkTo.Configuration
                 string json = JsonConvert.SerializeObject(config, SerializerSettings);
                 File.WriteAllText(configPath, json);
                 Log.Logger.Information("Created configuration file {Filename}",configPath);
+                return true;
             }
             catch (Exception ex)
             {
                 Log.Logger.Error(ex,"Unable to create configuration file {Filename}",configPath);
+                return false;
             }
         }
 

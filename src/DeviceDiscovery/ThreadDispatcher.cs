@@ -15,12 +15,19 @@ public class ThreadDispatcher : IThreadDispatcher
         }
 
         TaskCompletionSource<object> tcs = new();
-        // The task completes after the action has run; if the action throws, the task never
-        // completes.
+        // The task completes after the action has run; if the action throws, the task fails
+        // with that exception.
         Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                                                     {
-                                                        action.Invoke();
-                                                        tcs.SetResult(new object());
+                                                        try
+                                                        {
+                                                            action.Invoke();
+                                                            tcs.SetResult(new object());
+                                                        }
+                                                        catch (Exception e)
+                                                        {
+                                                            tcs.SetException(e);
+                                                        }
                                                     }));
 
         return tcs.Task;

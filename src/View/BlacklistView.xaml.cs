@@ -87,7 +87,14 @@ public partial class BlacklistView : INotifyPropertyChanged
             .Select(response => response.TagId)
             .Select(async tagId =>
              {
-                 await OnTagRead(tagId);
+                 try
+                 {
+                     await OnTagRead(tagId);
+                 }
+                 catch (Exception exc)
+                 {
+                     Log.Error(exc, "Error handling scanned tag");
+                 }
              }).Subscribe();
 
         IsDeviceStarted = true;
@@ -98,6 +105,8 @@ public partial class BlacklistView : INotifyPropertyChanged
     {
         _rfidReaderService?.Disconnect();
         _subscription?.Dispose();
+        if (_rfidReaderService != null)
+            _rfidReaderService.NoDevicesConnected -= OnNoReadersAvailable;
         
         ScanTagButton.Content = "START";
         IsDeviceStarted = false;

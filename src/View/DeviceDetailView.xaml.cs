@@ -91,6 +91,8 @@ public partial class DeviceDetailView : INotifyPropertyChanged
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
         _subscriptions?.Dispose();
+        timer?.Stop();
+        _rfidReaderService!.NoDevicesConnected -= OnNoReadersAvailable;
         Unloaded -= OnUnloaded;
     }
 

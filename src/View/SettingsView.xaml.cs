@@ -88,14 +88,15 @@ public partial class Settings : System.Windows.Controls.Page
     }
 
     /// <summary>
-    /// On failure the config keeps the invalid path and only the log records it.
+    /// On failure the config keeps the invalid path and only the log records it. A blacklist file
+    /// already in the default folder is kept as it is.
     /// </summary>
     private void CreateBlacklistFileInDefaultPath()
     {
         var blacklistFilePath = System.IO.Path.Combine(ApplicationDefaultSettings.DefaultBlacklistPath, ApplicationDefaultSettings.BlacklistFileName);
         try
         {
-            System.IO.File.Create(blacklistFilePath).Close();
+            System.IO.File.Open(blacklistFilePath, FileMode.OpenOrCreate).Close();
             App.Config.BlacklistFilePath = ApplicationDefaultSettings.DefaultBlacklistPath;
             BlackListFileFolderPathLabel.Text = ApplicationDefaultSettings.DefaultBlacklistPath;
         }
@@ -135,8 +136,8 @@ public partial class Settings : System.Windows.Controls.Page
 
         var driveLetterWithColonAndSlash = System.IO.Path.GetPathRoot(path);
         // DriveInfo names have the form "C:\", which is what GetPathRoot returns for these paths;
-        // the comparison is case-sensitive.
-        return System.IO.DriveInfo.GetDrives().Any(x => x.Name == driveLetterWithColonAndSlash);
+        // drive letters are compared without regard to case, as the regex accepts either.
+        return System.IO.DriveInfo.GetDrives().Any(x => string.Equals(x.Name, driveLetterWithColonAndSlash, StringComparison.OrdinalIgnoreCase));
     }
 
     private void LoadAudio()

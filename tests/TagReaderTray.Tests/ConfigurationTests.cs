@@ -76,6 +76,14 @@ public class ConfigurationManagerTests : IDisposable
 
         Assert.True(File.Exists(ConfigFile));
         Assert.Equal((30, "ChipID"), (_config.RfidReader!.Power, _config.OnRead!.NamedPipeName));
+
+        // Where the example cannot be written, the start goes on with the defaults.
+        File.Delete(ConfigFile);
+        File.CreateSymbolicLink(ConfigFile, Path.Combine(_home, "missing", "config.json"));
+        ApplicationConfiguration unwritten = new();
+        await new ConfigurationManager(unwritten).MonitorAsync();
+
+        Assert.Null(unwritten.OnRead!.NamedPipeName);
     }
 
     [Fact]
