@@ -31,6 +31,7 @@ namespace LinkTo
         private IRfidReaderService _rfidRreaderService;
         private SettingsWindow _settingsDialog;
         private readonly DispatcherTimer _readerActivityTimer;
+        private CancellationTokenRegistration _readerReturnRegistration;
         public const int WmNclbuttondown = 0xA1;
         public const int HtCaption = 0x2;
         private bool _isDeviceStarted;
@@ -199,8 +200,9 @@ namespace LinkTo
         {
             SetReaderStatus(false);
             // When the service cancels the token, a reader has come back, so the status returns to
-            // connected.
-            e.CancellationToken.Register(() => SetReaderStatus(true));
+            // connected, unless scanning was stopped first.
+            _readerReturnRegistration.Dispose();
+            _readerReturnRegistration = e.CancellationToken.Register(() => SetReaderStatus(true));
         }
 
         private void ScanTagButton_OnClick(object sender, RoutedEventArgs e)
@@ -218,6 +220,7 @@ namespace LinkTo
 
         private void TurnOnDevice()
         {
+            _rfidRreaderService.NoDevicesConnected -= OnNoReadersAvailable;
             _rfidRreaderService.NoDevicesConnected += OnNoReadersAvailable;
 
             // Connect RFID Reader
@@ -357,6 +360,7 @@ namespace LinkTo
             _rfidRreaderService?.Disconnect();
             if (_rfidRreaderService != null)
                 _rfidRreaderService.NoDevicesConnected -= OnNoReadersAvailable;
+            _readerReturnRegistration.Dispose();
             ScanTagButton.Content = "START";
             TaskbarIcon.IconSource = new BitmapImage(new Uri(@"pack://application:,,,/Resources/AppLogo.ico"));
             IsDeviceStarted = false;

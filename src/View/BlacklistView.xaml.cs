@@ -22,6 +22,7 @@ public partial class BlacklistView : INotifyPropertyChanged
     private IRfidReaderService? _rfidReaderService;
     private readonly DispatcherTimer _timer;
     private IDisposable? _subscription;
+    private CancellationTokenRegistration _readerReturnRegistration;
 
     public bool IsDeviceStarted
     {
@@ -107,6 +108,7 @@ public partial class BlacklistView : INotifyPropertyChanged
         _subscription?.Dispose();
         if (_rfidReaderService != null)
             _rfidReaderService.NoDevicesConnected -= OnNoReadersAvailable;
+        _readerReturnRegistration.Dispose();
         
         ScanTagButton.Content = "START";
         IsDeviceStarted = false;
@@ -130,8 +132,9 @@ public partial class BlacklistView : INotifyPropertyChanged
             Foreground = Brushes.Red
         };
 
-        // Red icon stays until the event's token is cancelled, then the normal icon returns.
-        e.CancellationToken.Register(() =>
+        // Red icon stays until the event's token is cancelled, then the normal icon returns,
+        // unless the reader was switched off first.
+        _readerReturnRegistration = e.CancellationToken.Register(() =>
         {
             ScanTagButton.Content = new PackIcon
             {
