@@ -28,7 +28,7 @@ namespace LinkTo
     public partial class MainWindow : INotifyPropertyChanged
     {
         private bool _isAppShutdown;
-        private IRfidReaderService _rfidRreaderService;
+        private IRfidReaderService _rfidReaderService;
         private SettingsWindow _settingsDialog;
         private readonly DispatcherTimer _readerActivityTimer;
         private CancellationTokenRegistration _readerReturnRegistration;
@@ -150,7 +150,7 @@ namespace LinkTo
 
         private void Dispatcher_ShutdownStarted(object sender, EventArgs e)
         {
-            _rfidRreaderService.Disconnect();
+            _rfidReaderService.Disconnect();
         }
 
         private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -174,7 +174,7 @@ namespace LinkTo
             // Resolved here rather than in the constructor because OnInitialized runs during
             // InitializeComponent, so the service exists before the constructor may auto-start
             // scanning.
-            _rfidRreaderService = App.Container.Resolve<IRfidReaderService>();
+            _rfidReaderService = App.Container.Resolve<IRfidReaderService>();
         }
 
         private void ReaderActivityTimerTick(object sender, EventArgs e)
@@ -220,11 +220,11 @@ namespace LinkTo
 
         private void TurnOnDevice()
         {
-            _rfidRreaderService.NoDevicesConnected -= OnNoReadersAvailable;
-            _rfidRreaderService.NoDevicesConnected += OnNoReadersAvailable;
+            _rfidReaderService.NoDevicesConnected -= OnNoReadersAvailable;
+            _rfidReaderService.NoDevicesConnected += OnNoReadersAvailable;
 
             // Connect RFID Reader
-            if (!_rfidRreaderService.Connect(true))
+            if (!_rfidReaderService.Connect(true))
             {
                 SetReaderStatus(false);
                 return;
@@ -239,7 +239,7 @@ namespace LinkTo
                 // SynchronizationContext.Current is captured on the UI thread that calls
                 // TurnOnDevice, so tag handling, the Items list and the clipboard all run on the
                 // dispatcher.
-                _rfidRreaderService.ReadStream
+                _rfidReaderService.ReadStream
                     .ObserveOn(SynchronizationContext.Current)
                     .OfType<TagReadMessage>()
                     .Select(response => response.TagId)
@@ -357,9 +357,9 @@ namespace LinkTo
 
         private void TurnOffDevice()
         {
-            _rfidRreaderService?.Disconnect();
-            if (_rfidRreaderService != null)
-                _rfidRreaderService.NoDevicesConnected -= OnNoReadersAvailable;
+            _rfidReaderService?.Disconnect();
+            if (_rfidReaderService != null)
+                _rfidReaderService.NoDevicesConnected -= OnNoReadersAvailable;
             _readerReturnRegistration.Dispose();
             ScanTagButton.Content = "START";
             TaskbarIcon.IconSource = new BitmapImage(new Uri(@"pack://application:,,,/Resources/AppLogo.ico"));

@@ -19,13 +19,13 @@ public static class Dbt
     /// The port name follows the header as UTF-16 characters up to a NUL.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public class DEV_BROADCAST_PORT_A
+    public class DEV_BROADCAST_PORT_W
     {
         public int dbcp_size;
         public int dbcp_devicetype;
         public int dbcp_reserved;
 
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
-        public byte[] dbcc_name = new byte[256];
+        public byte[] dbcp_name = new byte[256];
     }
 }

@@ -19,7 +19,7 @@ public class SerialDeviceDiscoveryService(IDeviceInterfaceManager deviceInterfac
     private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
     private const int DBT_DEVTYP_PORT      = 0x0003;
 
-    private readonly Dictionary<string, SerialDeviceConnection> _windowsDeviceIdToPortMapping = [];
+    private readonly Dictionary<string, SerialDeviceConnection> _portNameToConnectionMapping = [];
 
     public void Start()
     {
@@ -60,11 +60,11 @@ public class SerialDeviceDiscoveryService(IDeviceInterfaceManager deviceInterfac
                 Marshal.PtrToStructure(lParam, hdr);
                 if(hdr.dbch_devicetype == DBT_DEVTYP_PORT)
                 {
-                    Dbt.DEV_BROADCAST_PORT_A deviceInterface = new();
-                    Marshal.PtrToStructure(lParam, deviceInterface);
+                    Dbt.DEV_BROADCAST_PORT_W port = new();
+                    Marshal.PtrToStructure(lParam, port);
                     // The name field is a fixed buffer; everything from the first null character
                     // on is padding and is cut off.
-                    string deviceName = Encoding.Unicode.GetString(deviceInterface.dbcc_name);
+                    string deviceName = Encoding.Unicode.GetString(port.dbcp_name);
                     int     terminatorCharIndex = deviceName.IndexOf('\0');
                     if(terminatorCharIndex != -1)
                     {
@@ -113,7 +113,7 @@ public class SerialDeviceDiscoveryService(IDeviceInterfaceManager deviceInterfac
 
             // Add throws on a port name already in the map, so a repeated arrival is logged by the
             // catch below and not announced twice.
-            _windowsDeviceIdToPortMapping.Add(portName, deviceConnection);
+            _portNameToConnectionMapping.Add(portName, deviceConnection);
             deviceInterfaceManager.NotifyDeviceAdded(deviceConnection);
         }
         catch(Exception ex)
@@ -127,11 +127,11 @@ public class SerialDeviceDiscoveryService(IDeviceInterfaceManager deviceInterfac
     /// </summary>
     private void OnSerialDeviceRemoved(string portName)
     {
-        if(_windowsDeviceIdToPortMapping.TryGetValue(portName, out SerialDeviceConnection? deviceConnection))
+        if(_portNameToConnectionMapping.TryGetValue(portName, out SerialDeviceConnection? deviceConnection))
         {
             logger.Verbose("Device removed from port {PortName}", portName);
             using IDisposable logContext = LogContext.PushProperty("COMPort", deviceConnection.DeviceId);
-            _windowsDeviceIdToPortMapping.Remove(portName);
+            _portNameToConnectionMapping.Remove(portName);
             deviceInterfaceManager.NotifyDeviceRemoved(deviceConnection);
         }
     }

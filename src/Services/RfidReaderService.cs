@@ -20,13 +20,13 @@ internal class RfidReaderService : IRfidReaderService
 
     private SerialPort? _serialPort;
     private readonly Subject<IReaderMessage> _dataReceived = new();
-    private CancellationTokenSource? _noDevicesCancellationToken = new();
+    private CancellationTokenSource? _noDevicesCancellationSource = new();
     private readonly List<Device> _existingDevices = new();
         
-    public RfidReaderService(IRfidResponseParser responeParser,
+    public RfidReaderService(IRfidResponseParser responseParser,
         ApplicationConfiguration config, ILogger logger)
     {
-        _responseParser = responeParser;
+        _responseParser = responseParser;
         _config = config;
         _logger = logger;
     }
@@ -35,23 +35,23 @@ internal class RfidReaderService : IRfidReaderService
     /// A device arriving cancels any pending no-device wait; the token is cleared so Connect raises
     /// no event.
     /// </summary>
-    public void DeviceAdded(Device? e)
+    public void DeviceAdded(Device? device)
     {
-        _existingDevices.Add(e);
-        _noDevicesCancellationToken?.Cancel();
-        _noDevicesCancellationToken?.Dispose();
-        _noDevicesCancellationToken = null;
+        _existingDevices.Add(device);
+        _noDevicesCancellationSource?.Cancel();
+        _noDevicesCancellationSource?.Dispose();
+        _noDevicesCancellationSource = null;
     }
 
-    public void DeviceRemoved(Device? e)
+    public void DeviceRemoved(Device? device)
     {
-        _existingDevices.Remove(e);
-        _noDevicesCancellationToken = new();
+        _existingDevices.Remove(device);
+        _noDevicesCancellationSource = new();
         if (_existingDevices.Count == 0)
         {
             // Raised only when the last device is gone; handlers get a token that DeviceAdded
             // cancels.
-            NoDevicesConnected?.Invoke(this, new(){CancellationToken = _noDevicesCancellationToken.Token});
+            NoDevicesConnected?.Invoke(this, new(){CancellationToken = _noDevicesCancellationSource.Token});
         }
     }
 
@@ -66,10 +66,10 @@ internal class RfidReaderService : IRfidReaderService
             .FirstOrDefault();
         if (firstDevice == null)
         {
-            var cancellationToken = _noDevicesCancellationToken;
-            if (cancellationToken != null)
+            var cancellationSource = _noDevicesCancellationSource;
+            if (cancellationSource != null)
             {
-                NoDevicesConnected?.Invoke(this, new NoDevicesConnectedEventArgs{CancellationToken = cancellationToken.Token});
+                NoDevicesConnected?.Invoke(this, new NoDevicesConnectedEventArgs{CancellationToken = cancellationSource.Token});
             }
             return false;
         }

@@ -23,13 +23,13 @@ namespace LinkTo.Services
         /// Notifies the service when a USB device has been added
         /// to the operating system.
         /// </summary>
-        void DeviceAdded(Device e);
+        void DeviceAdded(Device device);
 
         /// <summary>
         /// Notifies the service when a USB device has been removed
         /// from the operating system.
         /// </summary>
-        void DeviceRemoved(Device e);
+        void DeviceRemoved(Device device);
 
         /// <summary>
         /// Returns whether the connection succeeded; when startReading is true, tag reading begins

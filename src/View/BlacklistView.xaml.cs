@@ -41,14 +41,14 @@ public partial class BlacklistView : INotifyPropertyChanged
 
         // Config value is used only when strictly between 0 and the maximum; 0, negatives and
         // anything at or above the maximum fall back to the maximum.
-        int timer = ApplicationDefaultSettings.MaxDeviceActiveTimePeriod;
+        int timeOut = ApplicationDefaultSettings.MaxDeviceActiveTimePeriod;
 
         if (App.Config.DeviceActiveTimePeriod > 0 && App.Config.DeviceActiveTimePeriod < ApplicationDefaultSettings.MaxDeviceActiveTimePeriod)
-            timer = App.Config.DeviceActiveTimePeriod;
+            timeOut = App.Config.DeviceActiveTimePeriod;
 
         // Reader is switched off after this many seconds without a read; each accepted read
         // restarts the countdown.
-        _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(timer) };
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(timeOut) };
         _timer.Tick += Timer_Tick;
         Unloaded += OnUnloaded;
     }
