@@ -144,26 +144,17 @@ public class SerialDeviceDiscoveryService(IDeviceInterfaceManager deviceInterfac
     {
         // Takes the text between "(COM" and the last character, so "USB Serial Device (COM3)"
         // yields "COM3"; this assumes the name ends in ")".
-        IEnumerable<SerialDeviceDetails> devices = new System.Management.ManagementClass("Win32_PnPEntity")
-                             .GetInstances()
-                             .Cast<System.Management.ManagementBaseObject>()
-                             .Select(device => new
-                             {
-                                 device,
-                                 name = device.GetPropertyValue("Name")?.ToString() ?? string.Empty
-                             })
-                             .Where(a => a.name.Contains("USB")
-                                      && a.name.Contains("COM"))
-                             .Select(a => new
-                             {
-                                 a,
-                                 portName = a.name.Substring(a.name.IndexOf("(COM", StringComparison.Ordinal) + 1,
-                                                             a.name.Length
-                                                           - a.name.IndexOf("(COM", StringComparison.Ordinal)
-                                                           - 2)
-                             })
-                             .Select(a => new { a, deviceId = a.a.device.GetPropertyValue("DeviceID").ToString() })
-                             .Select(a => new SerialDeviceDetails(a.a.portName, a.deviceId));
+        IEnumerable<SerialDeviceDetails> devices = from System.Management.ManagementBaseObject device
+                                                   in new System.Management.ManagementClass("Win32_PnPEntity").GetInstances()
+                                                   let name = device.GetPropertyValue("Name")?.ToString() ?? string.Empty
+                                                   where name.Contains("USB")
+                                                      && name.Contains("COM")
+                                                   let portName = name.Substring(name.IndexOf("(COM", StringComparison.Ordinal) + 1,
+                                                                                 name.Length
+                                                                               - name.IndexOf("(COM", StringComparison.Ordinal)
+                                                                               - 2)
+                                                   let deviceId = device.GetPropertyValue("DeviceID").ToString()
+                                                   select new SerialDeviceDetails(portName, deviceId);
 
         logger.Information("Found {Count} USB COM devices", devices.Count());
         return devices;
