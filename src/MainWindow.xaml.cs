@@ -462,7 +462,7 @@ namespace LinkTo
             ReleaseCapture();
             // WM_NCLBUTTONDOWN with hit-test 2 (HtCaption) makes Windows treat the press as a
             // title-bar drag, which moves this borderless window.
-            SendMessage(new System.Windows.Interop.WindowInteropHelper(this).Handle, WmNclbuttondown, 0x2, 0);
+            SendMessage(new System.Windows.Interop.WindowInteropHelper(this).Handle, WmNclbuttondown, HtCaption, 0);
         }
 
         private void ShowStandardBalloon()

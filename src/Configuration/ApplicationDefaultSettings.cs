@@ -43,7 +43,7 @@ public static class ApplicationDefaultSettings
     public static TimeSpan SnackBarDuration => TimeSpan.FromMilliseconds(2000);
 
     /// <summary>
-    /// Mutable start-up flags, presumably filled from the command line.
+    /// Mutable start-up flags, filled from the command line.
     /// </summary>
     public static bool StartUpAutoScan { get; set; }
 

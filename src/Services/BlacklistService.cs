@@ -33,8 +33,7 @@ public static class BlacklistService
         {
             try
             {
-                var fs = File.Create(BlacklistFilePath);
-                fs.Close();
+                File.Create(BlacklistFilePath).Close();
             }
             catch (Exception exc)
             {

@@ -177,8 +177,7 @@ public partial class BlacklistView : INotifyPropertyChanged
             if (LastScannedTagLabel.Tag != null)
                 _blacklistItems.Add(new DigitalTagId(LastScannedTagLabel.Text, (DateTime)LastScannedTagLabel.Tag));
 
-            var newTag = new DigitalTagId(tagId, DateTime.Now);
-            LastScannedTagLabel.Text = newTag.TagId;
+            LastScannedTagLabel.Text = tagId;
             LastScannedTagLabel.Tag = DateTime.Now;
             LastScannedTimeLabel.Text = DateTime.Now.ToLongTimeString();
 
@@ -195,8 +194,7 @@ public partial class BlacklistView : INotifyPropertyChanged
 
     private async void AddToBlackListButton_OnClick(object sender, RoutedEventArgs e)
     {
-        var tag = LastScannedTagLabel.Text;
-        await AddToBlacklist(tag);
+        await AddToBlacklist(LastScannedTagLabel.Text);
     }
 
     private async void AddToBlackListButton_OnListItemClick(object sender, RoutedEventArgs e)

@@ -56,12 +56,11 @@ public partial class Settings : System.Windows.Controls.Page
         var blacklistFilePath = App.Config.BlacklistFilePath;
         if (IsValidPath(blacklistFilePath))
         {
-            var path = blacklistFilePath;
             BlackListFileFolderPathLabel.Text = blacklistFilePath;
 
             // The config holds a folder, not a file; the fixed file name is appended here and in
             // BlacklistService.
-            var blacklistFile = System.IO.Path.Combine(path,
+            var blacklistFile = System.IO.Path.Combine(blacklistFilePath,
                 ApplicationDefaultSettings.BlacklistFileName);
 
             // Creates an empty file so the Open button and BlacklistService.LoadAsync find a file
@@ -70,8 +69,7 @@ public partial class Settings : System.Windows.Controls.Page
             {
                 try
                 {
-                    var fs = System.IO.File.Create(blacklistFile);
-                    fs.Close();
+                    System.IO.File.Create(blacklistFile).Close();
                 }
                 catch (Exception exc)
                 {
